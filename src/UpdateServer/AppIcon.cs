@@ -89,6 +89,7 @@ namespace UpdateServer
             if (regKey == null)
             {
                 installB.Text = "Install";
+                installB.Enabled = true;
                 InstallationType = Nouns.InstallationType_Install;
             }
             else
@@ -100,6 +101,7 @@ namespace UpdateServer
                     // A missing Path value, a missing Summary.txt or a non-integer version all
                     // land in the outer catch and are treated as not installed.
                     var path = regKey.GetValue("Path").ToString();
+                    regKey.Close();  // an open key outlives its removal by the uninstaller under Mono
                     updateRoot = path;
                     var currentInstalledVersion = CommonFunctions.getParamFromSummary(File.ReadAllText(Path.Combine(path, @"PackageUpdates\Summary.txt")), Args.CurrentVersion, "--");
                     curVersion = int.Parse(currentInstalledVersion);

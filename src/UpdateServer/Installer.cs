@@ -45,6 +45,7 @@ namespace UpdateServer
             {
                 args[PathArg] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), app.Title);
                 args[AllUsersArg] = false.ToString();
+                app.curVersion = 0;  // nothing is installed, whatever an earlier lookup read
                 steps.Add(new InstallLocationStep());
             }
             else
