@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 namespace UpdateServer
 {
@@ -8,6 +10,9 @@ namespace UpdateServer
     {
         const string Usage = "Usage:\r\n"
             + "  UpdateServer.exe projectroot <root>\r\n"
+            + "  UpdateServer.exe mode install projectroot <root>\r\n"
+            + "  UpdateServer.exe mode uninstall projectroot <root>\r\n"
+            + "  UpdateServer.exe mode uninstall appid <id> adminmode <true|false> isntallationroot <folder>\r\n"
             + "<root> is the web address or the folder that holds the package's Summary.txt.";
 
         /// <summary>
@@ -27,6 +32,12 @@ namespace UpdateServer
 
             if (mode == null && root != null)
                 ShowWindow(root);
+            else if (mode == "install" && root != null)
+                new AppIcon(root).InvokeOfflineInstallation();
+            else if (mode == "uninstall" && root != null)
+                new AppIcon(root).InvokeUninstallation();
+            else if (mode == "uninstall" && arg.ContainsKey("appid") && arg.ContainsKey("adminmode") && arg.ContainsKey("isntallationroot"))
+                Uninstall(arg["appid"], arg["adminmode"].ToLower() == "true", arg["isntallationroot"]);
             else
                 MessageBox.Show(Usage, "UpdateServer");
         }
@@ -41,6 +52,18 @@ namespace UpdateServer
             window.Controls.Add(icon);
             icon.OnDetailsUpdated += (s, e) => window.Text = icon.Title;
             Application.Run(window);
+        }
+
+        // What AppIcon's Uninstall button starts: removes the installed folder and the registry key
+        // that records it.
+        static void Uninstall(string appID, bool adminMode, string installationRoot)
+        {
+            if (Directory.Exists(installationRoot))
+                Directory.Delete(installationRoot, true);
+            if (adminMode)
+                Registry.LocalMachine.DeleteSubKeyTree(Installer.AllUsersKey + appID, false);
+            else
+                Registry.CurrentUser.DeleteSubKeyTree(Installer.ThisUserKey + appID, false);
         }
     }
 }
