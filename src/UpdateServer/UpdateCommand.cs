@@ -154,14 +154,14 @@ namespace UpdateServer
             return "dshortcut " + Target.MD5 + " " + ShortcutName.Replace(" ", Nouns.Space).Replace("=", Nouns.Equal) + " " + Target.RelativePath;
         }
         public bool RunAsAdmin { get; private set; }
-        private string CreateShortcut()
+        private string CreateShortcut(string targetRoot)
         {
             object shDesktop = (object)"Desktop";
             WshShell shell = new WshShell();
             string shortcutAddress = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), ShortcutName + ".lnk");
             IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(shortcutAddress);
             shortcut.Description = ShortcutName;
-            shortcut.TargetPath = Target.AbsolutePath;
+            shortcut.TargetPath = Path.Combine(targetRoot, Target.RelativePath);
             shortcut.Save();
             return shortcutAddress;
         }
@@ -169,7 +169,7 @@ namespace UpdateServer
         {
             var checksum = CommonFunctions.ComputeFileHashString(Path.Combine(targetRoot, Target.RelativePath)).ToLower();
             if (checksum != Target.MD5) return null;
-            return CreateShortcut();
+            return CreateShortcut(targetRoot);
         }
     }
     public class ExecuteFileCommand : FSTargetUpdateCommand

@@ -36,13 +36,20 @@ namespace UpdateServer.Tests
                 return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(content)).Select(b => b.ToString("x2")));
         }
 
-        // Publishes <version>.zip, whose script copies file and then runs the given lines.
         public void AddVersion(int version, string file, string content, params string[] lines)
         {
+            AddVersion(version, file, Encoding.UTF8.GetBytes(content), lines);
+        }
+
+        // Publishes <version>.zip, whose script copies file and then runs the given lines.
+        public void AddVersion(int version, string file, byte[] content, params string[] lines)
+        {
             using (var zip = new ZipFile())
+            using (var md5 = MD5.Create())
             {
-                zip.AddEntry(file, Encoding.UTF8.GetBytes(content));
-                var script = new[] { "Version = " + version, "copy " + Md5(content) + " " + file }.Concat(lines);
+                zip.AddEntry(file, content);
+                var hash = string.Concat(md5.ComputeHash(content).Select(b => b.ToString("x2")));
+                var script = new[] { "Version = " + version, "copy " + hash + " " + file }.Concat(lines);
                 zip.AddEntry("UpdateScript.txt", string.Join("\r\n", script));
                 zip.Save(Path.Combine(Root, version + ".zip"));
             }
