@@ -22,6 +22,10 @@ namespace IWshRuntimeLibrary
             public string Description { get; set; }
             public string TargetPath { get; set; }
 
+            void IWshShortcut._VtblGap1_2() { }
+            void IWshShortcut._VtblGap2_5() { }
+            void IWshShortcut._VtblGap3_5() { }
+
             public void Save()
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FullName));
