@@ -202,8 +202,8 @@ namespace UpdateServer
                         About = CommonFunctions.getParamFromSummary(summary, Args.About, "--");
                         whatsNew = CommonFunctions.getParamFromSummary(summary, Args.WhatsNew, "--");
                         // The Version value is passed as the fallback for the CurrentVersion
-                        // lookup.
-                        latestVersion = Convert.ToInt16(CommonFunctions.getParamFromSummary(summary, Args.CurrentVersion, CommonFunctions.getParamFromSummary(summary, Args.Version, "--")));
+                        // lookup; a value that is not a number leaves -1, as before any summary.
+                        latestVersion = short.TryParse(CommonFunctions.getParamFromSummary(summary, Args.CurrentVersion, CommonFunctions.getParamFromSummary(summary, Args.Version, "--")), out var version) ? version : -1;
                         LastUpdated = CommonFunctions.getParamFromSummary(summary, Args.LastUpdated, "--");
                         // The icon copy in the startup folder is best effort; failures are
                         // ignored.
@@ -243,10 +243,11 @@ namespace UpdateServer
                     }
 
                     // Invoke throws until the control's window handle exists, so this retries
-                    // every 30 ms until the form is loaded.
+                    // every 30 ms until the form is loaded, and gives up once it is disposed.
                     try { Invoke(produceAction); }
-                    catch
+                    catch (InvalidOperationException)
                     {   // if the form was not loaded when this function was invoked.
+                        if (IsDisposed) return;
                         Thread.Sleep(30);
                         continue;
                     }

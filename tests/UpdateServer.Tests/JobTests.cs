@@ -115,6 +115,17 @@ namespace UpdateServer.Tests
         }
 
         [Fact]
+        public void AVersionThatIsNoNumberStillLetsTheDetailsLoad()
+        {
+            using (var package = new TestPackage())
+            {
+                File.WriteAllText(Path.Combine(package.Root, "Summary.txt"), "AppID=" + package.AppID + "\nApplicationTitle=Test App\nCurrentVersion=latest\n");
+
+                Assert.Equal("Test App", package.Open().Title);
+            }
+        }
+
+        [Fact]
         public void AWebRootIsReadAndFetchedLikeAFolder()
         {
             using (var package = new TestPackage())
@@ -124,6 +135,7 @@ namespace UpdateServer.Tests
                 probe.Start();
                 var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
                 probe.Stop();
+                var iconFetches = 0;
                 var server = new HttpListener();
                 server.Prefixes.Add(url);
                 server.Start();
@@ -132,6 +144,7 @@ namespace UpdateServer.Tests
                     while (server.IsListening)
                     {
                         var context = server.GetContext();
+                        if (context.Request.Url.AbsolutePath.EndsWith("Icon.png")) Interlocked.Increment(ref iconFetches);
                         var file = Path.Combine(package.Root, context.Request.Url.AbsolutePath.Substring(1));
                         var data = File.Exists(file) ? File.ReadAllBytes(file) : new byte[0];
                         context.Response.StatusCode = File.Exists(file) ? 200 : 404;
@@ -151,6 +164,14 @@ namespace UpdateServer.Tests
                 Assert.Null(error);
                 Assert.Equal("readme v1", package.Installed("readme.txt"));
                 Assert.Null(CommonFunctions.getIcon(url));
+
+                var app = new AppIcon(url);   // no window handle yet, so its details wait to be handed over
+                TestPackage.WaitFor(() => iconFetches > 1);
+                app.Dispose();
+                Thread.Sleep(100);
+                var fetches = iconFetches;
+                Thread.Sleep(300);
+                Assert.Equal(fetches, iconFetches);   // disposed before its details came, it stops asking
                 server.Stop();
             }
         }
