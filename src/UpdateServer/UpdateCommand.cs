@@ -205,9 +205,9 @@ namespace UpdateServer
             if (ExecutionType == ExeType.Open)
             {
                 if (Target is URLItem)
-                    System.Diagnostics.Process.Start("explorer.exe", "\"" + Target.AbsolutePath + "\"");
+                    System.Diagnostics.Process.Start("explorer.exe", "\"" + Target.AbsolutePath + "\"")?.Dispose();
                 else
-                    System.Diagnostics.Process.Start("explorer.exe", "\"" + Path.Combine(targetRoot, Target.RelativePath) + "\"");
+                    System.Diagnostics.Process.Start("explorer.exe", "\"" + Path.Combine(targetRoot, Target.RelativePath) + "\"")?.Dispose();
             }
             else
             {
@@ -226,6 +226,7 @@ namespace UpdateServer
                 p.Start();
                 if (ExecutionType == ExeType.Installation)
                     p.WaitForExit();
+                p.Dispose();
             }
         }
     }
