@@ -156,7 +156,6 @@ namespace UpdateServer
         public bool RunAsAdmin { get; private set; }
         private string CreateShortcut(string targetRoot)
         {
-            object shDesktop = (object)"Desktop";
             WshShell shell = new WshShell();
             string shortcutAddress = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), ShortcutName + ".lnk");
             IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(shortcutAddress);
