@@ -181,7 +181,7 @@ namespace UpdateServer
                 // 1.2 by default.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 var summary = "";
-                try { summary = CommonFunctions.getProjectSumamry(projectRoot); }
+                try { summary = CommonFunctions.getProjectSummary(projectRoot); }
                 catch { installB.Enabled = false; }
                 // An empty summary makes produceAction return early, leaving every field at its
                 // default.

@@ -27,7 +27,7 @@ namespace UpdateServer
             return fallback;
         }
 
-        public static string getProjectSumamry(string projectRoot)
+        public static string getProjectSummary(string projectRoot)
         {
             if (IsWebRoot(projectRoot))
                 using (var client = new WebClient())

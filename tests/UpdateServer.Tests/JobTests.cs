@@ -155,7 +155,7 @@ namespace UpdateServer.Tests
                 }) { IsBackground = true }.Start();
                 var target = package.InstallDir;
 
-                Assert.Contains("CurrentVersion=1", CommonFunctions.getProjectSumamry(url));
+                Assert.Contains("CurrentVersion=1", CommonFunctions.getProjectSummary(url));
                 Exception error = new Exception("not completed");
                 var zip = new Zip();
                 zip.Completed += (s, e) => error = e.Error;
